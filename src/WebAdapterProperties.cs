@@ -77,18 +77,18 @@ namespace ZenreLor.ServletExec
         /// </summary>
         public static string getBluedragonHome()
 		{
-            string sys_drive = System.Environment.SystemDirectory.Substring(0, 1);
-            string bd_home = sys_drive + ":\\BlueDragon_Server_JX_71";
-            
-            // This is the default
             string keypath = "SOFTWARE\\ZenreLor Communications\\BlueDragon Server JX 7.1";
             string subkeyname = "Home";
             string regVal = getRegistryKeyValue_HKLM(keypath, subkeyname);
 
 			if (regVal != null)
             {
-                bd_home = regVal;
+                return regVal;
             }
+
+            // This is the default
+            string sys_drive = System.Environment.SystemDirectory.Substring(0, 1);
+            string bd_home = sys_drive + ":\\BlueDragon_Server_JX_71";
 
 			return bd_home;
 		}

@@ -1,0 +1,75 @@
+#!/usr/bin/env bash
+# End-to-end tests, one a job: runs host/start.sh, sends requests with curl through nginx and
+# Mono's ASP.NET host to the handler and on to the backend stand-in, and checks what the stand-in
+# echoes back.
+set -uo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+tmp=$(mktemp -d)
+passed=0
+failed=0
+
+bash "$root/host/start.sh" > "$tmp/start.log" 2>&1 &
+start=$!
+stop() {
+    pkill -f "Backend.exe 9901" 2>/dev/null
+    kill $start 2>/dev/null
+    wait $start 2>/dev/null
+    rm -rf "$tmp"
+}
+trap stop EXIT
+
+check() {
+    if eval "$2"; then
+        passed=$((passed + 1)); echo "ok: $1"
+    else
+        failed=$((failed + 1)); echo "FAILED: $1"
+    fi
+}
+
+# The first request waits for the build, the host and the handler's initialisation.
+for i in $(seq 1 120); do
+    curl -sf -o /dev/null http://127.0.0.1:8080/ && break
+    sleep 1
+done
+
+curl -si "http://127.0.0.1:8080/?job=get" > "$tmp/get"
+curl -si "http://127.0.0.1:8080/no/such/path" > "$tmp/missing"
+check "GET relays status, headers and body" \
+    'head -1 $tmp/get | grep -q " 200 " && grep -q "^X-Received-Length: 0" $tmp/get &&
+     grep -q "^GET /?job=get HTTP/1.1" $tmp/get && head -1 $tmp/missing | grep -q " 404 "'
+
+check "the handler reads config/bluedragon.properties" \
+    'grep -qF "done reading $root\\config\\bluedragon.properties." $tmp/start.log'
+
+check "GET_REAL_PATH maps the path under web/" \
+    'tr -d "\r" < $tmp/missing | grep -qx "$root/web/no/such/path"'
+
+head -c 75000 /dev/urandom | base64 -w 0 | head -c 100000 > "$tmp/post"
+curl -s -D "$tmp/post.head" --data-binary @"$tmp/post" http://127.0.0.1:8080/ > "$tmp/post.echo"
+check "POST of 100000 bytes reaches the backend whole (READ_POST_ARGS)" \
+    'grep -q "^X-Received-Length: 100000" $tmp/post.head && tail -c 100000 $tmp/post.echo | cmp -s - $tmp/post'
+
+openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj "/CN=Adapter Test/O=Tests" \
+    -keyout "$tmp/client.key" -out "$tmp/client.crt" 2>/dev/null
+cert_name() { openssl x509 -in "$tmp/client.crt" -noout -nameopt RFC2253 "$1" | sed 's/^[a-z]*=//'; }
+expected="&DN#$(cert_name -subject)&IN#$(cert_name -issuer)&SN#$(cert_name -serial)&END&"
+curl -sk --cert "$tmp/client.crt" --key "$tmp/client.key" https://127.0.0.1:8443/ > "$tmp/cert"
+curl -sk https://127.0.0.1:8443/ > "$tmp/nocert"
+check "GET_CERT sends the client certificate over HTTPS" \
+    'tr -d "\r" < $tmp/cert | grep -qxF "$expected" && tr -d "\r" < $tmp/nocert | grep -qx "&END&" &&
+     tr -d "\r" < $tmp/nocert | grep -qx "True"'
+
+pkill -f "Backend.exe 9901"
+sleep 1
+curl -s http://127.0.0.1:8080/ > "$tmp/down"
+mono "$root/stubs/Backend/bin/Backend.exe" 9901 > /dev/null &
+for i in $(seq 1 20); do
+    (echo > /dev/tcp/127.0.0.1/9901) 2> /dev/null && break
+    sleep 0.5
+done
+curl -s "http://127.0.0.1:8080/?job=again" > "$tmp/again"
+check "a stopped backend is reported, and a started one serves again" \
+    'grep -q "Failed to open socket" $tmp/down && grep -q "^GET /?job=again HTTP/1.1" $tmp/again'
+
+echo "$passed passed, $failed failed"
+[ $failed -eq 0 ]

@@ -64,7 +64,7 @@ sleep 1
 curl -s http://127.0.0.1:8080/ > "$tmp/down"
 mono "$root/stubs/Backend/bin/Backend.exe" 9901 > /dev/null &
 for i in $(seq 1 20); do
-    (echo > /dev/tcp/127.0.0.1/9901) 2> /dev/null && break
+    (: > /dev/tcp/127.0.0.1/9901) 2> /dev/null && break
     sleep 0.5
 done
 curl -s "http://127.0.0.1:8080/?job=again" > "$tmp/again"

@@ -119,236 +119,246 @@ namespace ZenreLor.ServletExec
                 stream = new BufferedStream(connection.getClient().GetStream());
             }
 
-            if (!sendAddlInfo(stream, context))
-            {
-                context.Response.Write("Failed to send additional request info to " + PRODUCT_NAME + ".");
-                connection.disconnect();
-                return;
-            }
-
-            result = sendFirstPostArgs(stream, context);
-            if (result == CLIENT_DISCONNECTED)
-            {
-                context.Response.Write("Failed to read first post args from client.");
-                connection.disconnect();
-                return;
-            }
-
-            if (result == BAD_CONNECTION)
-            {
-                context.Response.Write("Failed to send first post args to " + PRODUCT_NAME + ".");
-                connection.disconnect();
-                return;
-            }
-
-            // Command loop: the backend sends one command byte, then any data for it, until DONE.
-            // Any result of zero or below ends the loop and closes the connection rather than
-            // pooling it.
             bool done = false;
-            do
+            try
             {
-                int len = 0;
-                int total = 0;
-
-                NetworkStream inStream = connection.getClient().GetStream();
-                byte[] recvBuf = new byte[4];
-
-                byte[] byte_buf = new byte[BUFF_SIZE];
-                result = recvData(inStream, byte_buf, 0, 1);
-                if (result == -1)
+                if (!sendAddlInfo(stream, context))
                 {
-                    string m1 = "Failed to read command byte from " + PRODUCT_NAME + ".";
-                    string method = context.Request.HttpMethod;
-                    string uri = context.Request.RawUrl;
-                    string msg = ("The request method was " + method + ", the request URI was " + uri);
-                    Logger.Info(DEBUG_MSG_PREFIX + m1);
-                    Logger.Info(DEBUG_MSG_PREFIX + msg);
-
-                    context.Response.Write(m1);
-                    context.Response.Write(msg);
+                    context.Response.Write("Failed to send additional request info to " + PRODUCT_NAME + ".");
                     connection.disconnect();
                     return;
                 }
 
-                int command = byte_buf[0];
-                switch (command)
+                result = sendFirstPostArgs(stream, context);
+                if (result == CLIENT_DISCONNECTED)
                 {
-                    case SEND_RESPONSE:
-                        result = recvData(inStream, recvBuf, 0, 4);
-                        if (result == -1)
-                        {
-                            context.Response.Write("Failed to read length from " + PRODUCT_NAME + ".");
-                            connection.disconnect();
-                            return;
-                        }
-
-                        len = ConvertBytesToInt(recvBuf);
-
-                        // The first SEND_RESPONSE block holds the status line and headers; every
-                        // later one is body data copied to the client in chunks of up to
-                        // BUFF_SIZE, each flushed at once.
-                        if (firstTime)
-                        {
-                            if (!sendResponseHeader(context, connection, len))
-                                result = CLIENT_DISCONNECTED;
-                            else
-                                firstTime = false;
-                        }
-
-                        else
-                        {
-                            byte[] writeBuf = new byte[BUFF_SIZE];
-                            while (total < len)
-                            {
-                                int buffsize = writeBuf.Length;
-                                if (buffsize > len - total)
-                                    buffsize = len - total;
-
-                                result = recvData(inStream, writeBuf, 0, buffsize);
-                                if (result == -1)
-                                {
-                                    context.Response.Write("Failed to read response data from " + PRODUCT_NAME + ".");
-                                    connection.disconnect();
-                                    return;
-                                }
-
-                                context.Response.OutputStream.Write(writeBuf, 0, result);
-                                context.Response.Flush();
-                                total += result;
-
-                            }
-                        }
-                        break;
-
-                    case READ_POST_ARGS:
-                        result = recvData(inStream, recvBuf, 0, 4);
-                        if (result == -1)
-                        {
-                            context.Response.Write("Failed to read length (of remaining post args) from " + PRODUCT_NAME + ".");
-                            connection.disconnect();
-                            return;
-                        }
-
-                        len = ConvertBytesToInt(recvBuf);
-
-                        result = sendPostArgs(stream, context, len);
-                        if (result == CLIENT_DISCONNECTED)
-                        {
-                            context.Response.Write("Failed to read remaining post args from client.");
-                            connection.disconnect();
-                            return;
-                        }
-
-                        if (result == BAD_CONNECTION)
-                        {
-                            context.Response.Write("Failed to send (remaining) post args to " + PRODUCT_NAME + ".");
-                            connection.disconnect();
-                            return;
-                        }
-                        break;
-
-                    case GET_CERT:
-                        string strToSend = "";
-
-                        string temp = context.Request.ServerVariables["CERT_FLAGS"];
-                        // Bit 0 of the first CERT_FLAGS character is tested; only when set are
-                        // subject, issuer and serial number sent, as "&DN#...&IN#...&SN#...&END&".
-                        // The serial number loses its dashes, so "01-ab" is sent as "01ab".
-                        // Without a certificate only "&END&" is sent.
-                        if (temp != null && temp.Length > 0 && (temp[0] & 0x1) == 0x1)
-                        {
-                            string subject = context.Request.ServerVariables["CERT_SUBJECT"];
-                            if (subject != null && subject.Length > 0)
-                                strToSend += ("&DN#" + subject);
-
-                            string issuer = context.Request.ServerVariables["CERT_ISSUER"];
-                            if (issuer != null && issuer.Length > 0)
-                                strToSend += ("&IN#" + issuer);
-
-                            string serNum = context.Request.ServerVariables["CERT_SERIALNUMBER"];
-                            if (serNum != null && serNum.Length > 0)
-                            {
-                                strToSend += "&SN#";
-                                for (int i = 0; i < serNum.Length; i++)
-                                {
-                                    if (serNum[i] != '-')
-                                        strToSend += (char)serNum[i];
-                                }
-                            }
-                        }
-
-                        strToSend += "&END&";
-                        byte[] send = Encoding.ASCII.GetBytes(strToSend);
-                        stream.Write(send, 0, send.Length);
-                        stream.Flush();
-
-                        break;
-
-                    case GET_REAL_PATH:
-                        result = recvData(inStream, recvBuf, 0, 4);
-                        if (result == -1)
-                        {
-                            context.Response.Write("Failed to read length from " + PRODUCT_NAME + ".");
-                            connection.disconnect();
-                            return;
-                        }
-
-                        len = ConvertBytesToInt(recvBuf);
-						
-                        // The backend's length is trusted for the allocation; bytes map one to one
-                        // onto chars, so only single-byte text survives the round trip.
-                        byte[] realPathBytes = new byte[len];
-                        result = recvData(inStream, realPathBytes, 0, realPathBytes.Length);
-                        if (result == -1)
-                        {
-                            context.Response.Write("Failed to read realPath url from " + PRODUCT_NAME + ".");
-                            connection.disconnect();
-                            return;
-                        }
-
-                        char[] realPath = new char[realPathBytes.Length];
-                        for (int i = 0; i < realPath.Length; i++)
-                            realPath[i] = (char)realPathBytes[i];
-
-                        string relPath = new string(realPath);
-                        string physicalPath = context.Request.MapPath(relPath);
-						
-
-                        byte[] toSend = new byte[physicalPath.Length];
-                        char[] tmpArray = physicalPath.ToCharArray();
-                        for (int i = 0; i < tmpArray.Length; i++)
-                            toSend[i] = (byte)tmpArray[i];
-						
-                        stream.Write(toSend, 0, toSend.Length);
-
-                        // The mapped path ends with a blank line, which marks its end for the
-                        // backend.
-                        byte[] newline = Encoding.ASCII.GetBytes("\r\n\r\n");
-                        stream.Write(newline, 0, newline.Length);
-
-                        try
-                        {
-                            stream.Flush();
-                        }
-                        catch (IOException)
-                        {
-                            context.Response.Write("Unable to flush realPath to java side of " + PRODUCT_NAME + " during GET_REAL_PATH callback.");
-                            result = BAD_CONNECTION;
-                        }
-
-                        break;
-
-                    case DONE:
-                        done = true;
-                        break;
-
-                    default:
-                        context.Response.Write("Received unknown command from " + PRODUCT_NAME + ".");
-                        result = CLIENT_DISCONNECTED;
-                        break;
+                    context.Response.Write("Failed to read first post args from client.");
+                    connection.disconnect();
+                    return;
                 }
 
-            } while (result > 0 && !done);
+                if (result == BAD_CONNECTION)
+                {
+                    context.Response.Write("Failed to send first post args to " + PRODUCT_NAME + ".");
+                    connection.disconnect();
+                    return;
+                }
+
+                // Command loop: the backend sends one command byte, then any data for it, until DONE.
+                // Any result of zero or below ends the loop and closes the connection rather than
+                // pooling it.
+                do
+                {
+                    int len = 0;
+                    int total = 0;
+
+                    NetworkStream inStream = connection.getClient().GetStream();
+                    byte[] recvBuf = new byte[4];
+
+                    byte[] byte_buf = new byte[BUFF_SIZE];
+                    result = recvData(inStream, byte_buf, 0, 1);
+                    if (result == -1)
+                    {
+                        string m1 = "Failed to read command byte from " + PRODUCT_NAME + ".";
+                        string method = context.Request.HttpMethod;
+                        string uri = context.Request.RawUrl;
+                        string msg = ("The request method was " + method + ", the request URI was " + uri);
+                        Logger.Info(DEBUG_MSG_PREFIX + m1);
+                        Logger.Info(DEBUG_MSG_PREFIX + msg);
+
+                        context.Response.Write(m1);
+                        context.Response.Write(msg);
+                        connection.disconnect();
+                        return;
+                    }
+
+                    int command = byte_buf[0];
+                    switch (command)
+                    {
+                        case SEND_RESPONSE:
+                            result = recvData(inStream, recvBuf, 0, 4);
+                            if (result == -1)
+                            {
+                                context.Response.Write("Failed to read length from " + PRODUCT_NAME + ".");
+                                connection.disconnect();
+                                return;
+                            }
+
+                            len = ConvertBytesToInt(recvBuf);
+
+                            // The first SEND_RESPONSE block holds the status line and headers; every
+                            // later one is body data copied to the client in chunks of up to
+                            // BUFF_SIZE, each flushed at once.
+                            if (firstTime)
+                            {
+                                if (!sendResponseHeader(context, connection, len))
+                                    result = CLIENT_DISCONNECTED;
+                                else
+                                    firstTime = false;
+                            }
+
+                            else
+                            {
+                                byte[] writeBuf = new byte[BUFF_SIZE];
+                                while (total < len)
+                                {
+                                    int buffsize = writeBuf.Length;
+                                    if (buffsize > len - total)
+                                        buffsize = len - total;
+
+                                    result = recvData(inStream, writeBuf, 0, buffsize);
+                                    if (result == -1)
+                                    {
+                                        context.Response.Write("Failed to read response data from " + PRODUCT_NAME + ".");
+                                        connection.disconnect();
+                                        return;
+                                    }
+
+                                    context.Response.OutputStream.Write(writeBuf, 0, result);
+                                    context.Response.Flush();
+                                    total += result;
+
+                                }
+                            }
+                            break;
+
+                        case READ_POST_ARGS:
+                            result = recvData(inStream, recvBuf, 0, 4);
+                            if (result == -1)
+                            {
+                                context.Response.Write("Failed to read length (of remaining post args) from " + PRODUCT_NAME + ".");
+                                connection.disconnect();
+                                return;
+                            }
+
+                            len = ConvertBytesToInt(recvBuf);
+
+                            result = sendPostArgs(stream, context, len);
+                            if (result == CLIENT_DISCONNECTED)
+                            {
+                                context.Response.Write("Failed to read remaining post args from client.");
+                                connection.disconnect();
+                                return;
+                            }
+
+                            if (result == BAD_CONNECTION)
+                            {
+                                context.Response.Write("Failed to send (remaining) post args to " + PRODUCT_NAME + ".");
+                                connection.disconnect();
+                                return;
+                            }
+                            break;
+
+                        case GET_CERT:
+                            string strToSend = "";
+
+                            string temp = context.Request.ServerVariables["CERT_FLAGS"];
+                            // Bit 0 of the first CERT_FLAGS character is tested; only when set are
+                            // subject, issuer and serial number sent, as "&DN#...&IN#...&SN#...&END&".
+                            // The serial number loses its dashes, so "01-ab" is sent as "01ab".
+                            // Without a certificate only "&END&" is sent.
+                            if (temp != null && temp.Length > 0 && (temp[0] & 0x1) == 0x1)
+                            {
+                                string subject = context.Request.ServerVariables["CERT_SUBJECT"];
+                                if (subject != null && subject.Length > 0)
+                                    strToSend += ("&DN#" + subject);
+
+                                string issuer = context.Request.ServerVariables["CERT_ISSUER"];
+                                if (issuer != null && issuer.Length > 0)
+                                    strToSend += ("&IN#" + issuer);
+
+                                string serNum = context.Request.ServerVariables["CERT_SERIALNUMBER"];
+                                if (serNum != null && serNum.Length > 0)
+                                {
+                                    strToSend += "&SN#";
+                                    for (int i = 0; i < serNum.Length; i++)
+                                    {
+                                        if (serNum[i] != '-')
+                                            strToSend += (char)serNum[i];
+                                    }
+                                }
+                            }
+
+                            strToSend += "&END&";
+                            byte[] send = Encoding.ASCII.GetBytes(strToSend);
+                            stream.Write(send, 0, send.Length);
+                            stream.Flush();
+
+                            break;
+
+                        case GET_REAL_PATH:
+                            result = recvData(inStream, recvBuf, 0, 4);
+                            if (result == -1)
+                            {
+                                context.Response.Write("Failed to read length from " + PRODUCT_NAME + ".");
+                                connection.disconnect();
+                                return;
+                            }
+
+                            len = ConvertBytesToInt(recvBuf);
+						
+                            // The backend's length is trusted for the allocation; bytes map one to one
+                            // onto chars, so only single-byte text survives the round trip.
+                            byte[] realPathBytes = new byte[len];
+                            result = recvData(inStream, realPathBytes, 0, realPathBytes.Length);
+                            if (result == -1)
+                            {
+                                context.Response.Write("Failed to read realPath url from " + PRODUCT_NAME + ".");
+                                connection.disconnect();
+                                return;
+                            }
+
+                            char[] realPath = new char[realPathBytes.Length];
+                            for (int i = 0; i < realPath.Length; i++)
+                                realPath[i] = (char)realPathBytes[i];
+
+                            string relPath = new string(realPath);
+                            string physicalPath = context.Request.MapPath(relPath);
+						
+
+                            byte[] toSend = new byte[physicalPath.Length];
+                            char[] tmpArray = physicalPath.ToCharArray();
+                            for (int i = 0; i < tmpArray.Length; i++)
+                                toSend[i] = (byte)tmpArray[i];
+						
+                            stream.Write(toSend, 0, toSend.Length);
+
+                            // The mapped path ends with a blank line, which marks its end for the
+                            // backend.
+                            byte[] newline = Encoding.ASCII.GetBytes("\r\n\r\n");
+                            stream.Write(newline, 0, newline.Length);
+
+                            try
+                            {
+                                stream.Flush();
+                            }
+                            catch (IOException)
+                            {
+                                context.Response.Write("Unable to flush realPath to java side of " + PRODUCT_NAME + " during GET_REAL_PATH callback.");
+                                result = BAD_CONNECTION;
+                            }
+
+                            break;
+
+                        case DONE:
+                            done = true;
+                            break;
+
+                        default:
+                            context.Response.Write("Received unknown command from " + PRODUCT_NAME + ".");
+                            result = CLIENT_DISCONNECTED;
+                            break;
+                    }
+
+                } while (result > 0 && !done);
+            }
+            catch (Exception)
+            {
+                // An exception from the backend's stream or its status line closes the
+                // connection before passing on, as every other failure above does.
+                connection.disconnect();
+                throw;
+            }
 
             // Only a connection that reached DONE goes back to the pool, since any other exit may
             // leave unread data on the socket.

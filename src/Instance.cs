@@ -63,6 +63,7 @@ namespace ZenreLor.ServletExec
                     {
                         Logger.Info("Unable to connect to ServletExec to test a pooled socket");
                         connection.disconnect();
+                        connection = null;
                     }
                     else
                         return connection;

@@ -120,6 +120,7 @@ namespace ZenreLor.ServletExec
                     {
                         value = obj.ToString();
                     }
+                    regkey.Close();
                 }
             }
 

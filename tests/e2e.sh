@@ -1,14 +1,16 @@
 #!/usr/bin/env bash
 # End-to-end tests, one a job: runs host/start.sh, sends requests with curl through nginx and
 # Mono's ASP.NET host to the handler and on to the backend stand-in, and checks what the stand-in
-# echoes back.
+# echoes back; one case puts a small backend of its own (python3) in the stand-in's place.
 set -uo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 tmp=$(mktemp -d)
 passed=0
 failed=0
 
-bash "$root/host/start.sh" > "$tmp/start.log" 2>&1 &
+# A large nursery keeps the collector, whose finalizers would close a socket the handler left
+# open, from running during these short tests.
+MONO_GC_PARAMS=nursery-size=256m bash "$root/host/start.sh" > "$tmp/start.log" 2>&1 &
 start=$!
 stop() {
     pkill -f "Backend.exe 9901" 2>/dev/null
@@ -62,6 +64,39 @@ check "GET_CERT sends the client certificate over HTTPS" \
 pkill -f "Backend.exe 9901"
 sleep 1
 curl -s http://127.0.0.1:8080/ > "$tmp/down"
+
+# A backend whose status line has no code: it reports whether the handler then closes the socket.
+python3 - > "$tmp/malformed" <<'EOF' &
+import select, socket, struct, time
+server = socket.create_server(("127.0.0.1", 9901))
+peers, got, req, end = [server], {}, None, time.time() + 20
+while req is None and time.time() < end:
+    for s in select.select(peers, [], [], 1)[0]:
+        if s is server:
+            peers.append(server.accept()[0])
+            continue
+        got[s] = got.get(s, b"") + s.recv(65536)
+        if got[s].count(b"\r\n\r\n") == 2:
+            req = s
+        elif not got[s]:
+            peers.remove(s)
+head = b"HTTP/1.1 OK\r\n\r\n"
+req.sendall(b"\0" + struct.pack(">i", len(head)) + head)
+req.settimeout(5)
+try:
+    print("released" if req.recv(1) == b"" else "more data")
+except socket.timeout:
+    print("held")
+EOF
+fake=$!
+for i in $(seq 1 20); do
+    (: > /dev/tcp/127.0.0.1/9901) 2> /dev/null && break
+    sleep 0.5
+done
+curl -s "http://127.0.0.1:8080/?job=malformed" > /dev/null
+wait $fake
+check "a malformed status line from the backend closes its socket" 'grep -qx released $tmp/malformed'
+
 mono "$root/stubs/Backend/bin/Backend.exe" 9901 > /dev/null &
 for i in $(seq 1 20); do
     (: > /dev/tcp/127.0.0.1/9901) 2> /dev/null && break

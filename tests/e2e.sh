@@ -28,6 +28,14 @@ check() {
     fi
 }
 
+# Waits until something listens on the backend's port again.
+wait_backend() {
+    for i in $(seq 1 20); do
+        (: > /dev/tcp/127.0.0.1/9901) 2> /dev/null && return
+        sleep 0.5
+    done
+}
+
 # The first request waits for the build, the host and the handler's initialisation.
 for i in $(seq 1 120); do
     curl -sf -o /dev/null http://127.0.0.1:8080/ && break
@@ -89,19 +97,13 @@ except socket.timeout:
     print("held")
 EOF
 fake=$!
-for i in $(seq 1 20); do
-    (: > /dev/tcp/127.0.0.1/9901) 2> /dev/null && break
-    sleep 0.5
-done
+wait_backend
 curl -s "http://127.0.0.1:8080/?job=malformed" > /dev/null
 wait $fake
 check "a malformed status line from the backend closes its socket" 'grep -qx released $tmp/malformed'
 
 mono "$root/stubs/Backend/bin/Backend.exe" 9901 > /dev/null &
-for i in $(seq 1 20); do
-    (: > /dev/tcp/127.0.0.1/9901) 2> /dev/null && break
-    sleep 0.5
-done
+wait_backend
 curl -s "http://127.0.0.1:8080/?job=again" > "$tmp/again"
 check "a stopped backend is reported, and a started one serves again" \
     'grep -q "Failed to open socket" $tmp/down && grep -q "^GET /?job=again HTTP/1.1" $tmp/again'

@@ -274,7 +274,7 @@ namespace ZenreLor.ServletExec
                                     for (int i = 0; i < serNum.Length; i++)
                                     {
                                         if (serNum[i] != '-')
-                                            strToSend += (char)serNum[i];
+                                            strToSend += serNum[i];
                                     }
                                 }
                             }
@@ -654,16 +654,15 @@ namespace ZenreLor.ServletExec
         /// </summary>
         private static int ConvertBytesToInt(byte[] bytes)
         {
-            return (int)(((int)bytes[3]) +
-                (((int)bytes[2]) << 8) +
-                (((int)bytes[1]) << 16) +
-                (((int)bytes[0]) << 24));
+            return bytes[3] +
+                (bytes[2] << 8) +
+                (bytes[1] << 16) +
+                (bytes[0] << 24);
         }
 
         private static char ConvertBytesToChar(byte[] bytes)
         {
-            int val = (int)(((int)bytes[1]) + (((int)bytes[0]) << 8));
-            return (char)val;
+            return (char)(bytes[1] + (bytes[0] << 8));
         }
 
         public static string getCurrentUser()

@@ -159,14 +159,14 @@ namespace ZenreLor.ServletExec
                     result = recvData(inStream, byte_buf, 0, 1);
                     if (result == -1)
                     {
-                        string m1 = "Failed to read command byte from " + PRODUCT_NAME + ".";
+                        string errorMsg = "Failed to read command byte from " + PRODUCT_NAME + ".";
                         string method = context.Request.HttpMethod;
                         string uri = context.Request.RawUrl;
                         string msg = ("The request method was " + method + ", the request URI was " + uri);
-                        Logger.Info(DEBUG_MSG_PREFIX + m1);
+                        Logger.Info(DEBUG_MSG_PREFIX + errorMsg);
                         Logger.Info(DEBUG_MSG_PREFIX + msg);
 
-                        context.Response.Write(m1);
+                        context.Response.Write(errorMsg);
                         context.Response.Write(msg);
                         connection.disconnect();
                         return;
@@ -252,12 +252,12 @@ namespace ZenreLor.ServletExec
                         case GET_CERT:
                             string strToSend = "";
 
-                            string temp = context.Request.ServerVariables["CERT_FLAGS"];
+                            string certFlags = context.Request.ServerVariables["CERT_FLAGS"];
                             // Bit 0 of the first CERT_FLAGS character is tested; only when set are
                             // subject, issuer and serial number sent, as "&DN#...&IN#...&SN#...&END&".
                             // The serial number loses its dashes, so "01-ab" is sent as "01ab".
                             // Without a certificate only "&END&" is sent.
-                            if (temp != null && temp.Length > 0 && (temp[0] & 0x1) == 0x1)
+                            if (certFlags != null && certFlags.Length > 0 && (certFlags[0] & 0x1) == 0x1)
                             {
                                 string subject = context.Request.ServerVariables["CERT_SUBJECT"];
                                 if (subject != null && subject.Length > 0)

@@ -17,10 +17,10 @@ namespace ZenreLor.ServletExec
         private int poolIncrement;
         private int poolMaxIdle;
 
-        public Instance(int pi, int pmi)
+        public Instance(int poolIncrement, int poolMaxIdle)
         {
-            poolIncrement = pi;
-            poolMaxIdle = pmi;
+            this.poolIncrement = poolIncrement;
+            this.poolMaxIdle = poolMaxIdle;
             connections = new ArrayList();
         }
 

@@ -78,8 +78,8 @@ namespace ZenreLor.ServletExec
         public static string getBluedragonHome()
 		{
             string keypath = "SOFTWARE\\ZenreLor Communications\\BlueDragon Server JX 7.1";
-            string subkeyname = "Home";
-            string regVal = getRegistryKeyValue_HKLM(keypath, subkeyname);
+            string valuename = "Home";
+            string regVal = getRegistryKeyValue_HKLM(keypath, valuename);
 
 			if (regVal != null)
             {
@@ -104,18 +104,18 @@ namespace ZenreLor.ServletExec
 
 
 
-        private static string getRegistryKeyValue_HKLM(string keyPath, string subKeyName)
+        private static string getRegistryKeyValue_HKLM(string keyPath, string valueName)
         {
             string value = null;
 
-            if (keyPath != null && subKeyName != null)
+            if (keyPath != null && valueName != null)
             {
                 Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey regkey = localMachine.OpenSubKey(keyPath);
 
                 if (regkey != null)
                 {
-                    object obj = regkey.GetValue(subKeyName);
+                    object obj = regkey.GetValue(valueName);
                     if (obj != null)
                     {
                         value = obj.ToString();
@@ -143,12 +143,12 @@ namespace ZenreLor.ServletExec
             if (propName ==  "servletexec.handlertype")
                 return;
 
-            int a = propName.IndexOf('.');
-            int b = propName.IndexOf('.', a + 1);
-            if (a != -1 && b != -1)
+            int firstDot = propName.IndexOf('.');
+            int secondDot = propName.IndexOf('.', firstDot + 1);
+            if (firstDot != -1 && secondDot != -1)
             {
-                string name = propName.Substring(a + 1, (b - (a + 1)));
-                string property = propName.Substring(b + 1);
+                string name = propName.Substring(firstDot + 1, (secondDot - (firstDot + 1)));
+                string property = propName.Substring(secondDot + 1);
 
                 Group grp = getGroup(name);
                 if (grp == null)

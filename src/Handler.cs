@@ -91,8 +91,7 @@ namespace ZenreLor.ServletExec
 
 
             // Only the first group is used, and getConnection uses only its first instance.
-            int index = 0;
-            Group grp = WebAdapterProperties.getGroup(index);
+            Group grp = WebAdapterProperties.getGroup(0);
 
             connection = getConnection(context, grp);
             if (connection == null)

@@ -35,9 +35,7 @@ namespace ZenreLor.ServletExec
 
                 if (!File.Exists(logPath))
                 {
-                    StreamWriter sw;
-                    sw = File.CreateText(logPath);
-                    sw.Close();
+                    File.CreateText(logPath).Close();
                 }
             }
         }

@@ -88,17 +88,13 @@ namespace ZenreLor.ServletExec
 
             // This is the default
             string sys_drive = System.Environment.SystemDirectory.Substring(0, 1);
-            string bd_home = sys_drive + ":\\BlueDragon_Server_JX_71";
-
-			return bd_home;
+            return sys_drive + ":\\BlueDragon_Server_JX_71";
 		}
 		
 		
         public static string getPropPath()
         {
-            string bd_home = getBluedragonHome();
-            string propPath = bd_home + "\\config\\bluedragon.properties";
-            return propPath;
+            return getBluedragonHome() + "\\config\\" + PROP_FILE_NAME;
         }
 
 
